@@ -282,7 +282,7 @@ namespace Evmeria.ACS.Reporting.Service
 
                     try
                     {
-                        if (Convert.ToInt32(logFileDate) + Convert.ToInt32(LogDaysToKeep) < Convert.ToInt32(DateTime.Now.ToString("yyyyMMdd")))
+                        if (DateTime.ParseExact(logFileDate, "yyyyMMdd", null).AddDays(Convert.ToInt32(LogDaysToKeep)) < DateTime.Today)
                         { File.Delete(logDir + "/" + fileEntry); }
                     }
                     catch
@@ -925,7 +925,7 @@ namespace Evmeria.ACS.Reporting.Service
 
         public bool Load()
         {
-            bool nextInsert = false;
+            bool nextInsert = true;
             try
             {
                 if (addresses != null)
@@ -993,7 +993,7 @@ namespace Evmeria.ACS.Reporting.Service
             catch
             {
                 Logger.LogError("ERROR INSERTING DATA.", "error inserting.", disposeAfterWriting: false);
-                return nextInsert;
+                return false;
             }
             return nextInsert;
         }
@@ -1042,6 +1042,7 @@ namespace Evmeria.ACS.Reporting.Service
                     string sqlStatement = TextOdbcCommandBuilder.GeneratePostgresInsertCommandCollection(dictionaries.Skip(index).Take(index + ExecuteBlockSize < dictionaries.Count ? ExecuteBlockSize : dictionaries.Count).ToList(), tableName);
                        
                     if (OdbcCommandExecutor.PGExecuteBlock(sqlStatement, pgstring1)) { nextInsert = true; } else { nextInsert = false; }
+                    if (!nextInsert) { break; }
                     }
                 }
 
