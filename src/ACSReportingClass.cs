@@ -692,7 +692,7 @@ namespace Evmeria.ACS.Reporting.Service
             }
             while (len == size);
 
-            var result = new byte[read * 2];
+            var result = new byte[read];
             System.Array.Copy(bytes, result, read);
             return result;
         }

@@ -47,7 +47,7 @@ namespace Evmeria.ACS.Reporting.Tests
         {
             OdbcCommandExecutor.ExecuteQuery("CREATE INDEX IF NOT EXISTS rpt_test ON public.\"STAFF\" (patient_id);");
             Waiting("1.xml", Patient("P1", "<address><id>O'Brien</id><patient_id>P1</patient_id></address>", Row("address", "P1"), Row("address", "P1"), Row("staff", "P1")));
-            Waiting("2.xml", Patient("P2", Row("encounter", "P2"), Row("event", "P2"))); // no address rows
+            Waiting("2.xml", Patient("P2", Row("encounter", "P2"), Row("event", "P2")) + "\r\n"); // no address rows, a newline after </OpenHR>
             Waiting("3.xml", "not OpenHR");
             StartStandIn();
 
