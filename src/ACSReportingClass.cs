@@ -338,9 +338,9 @@ namespace Evmeria.ACS.Reporting.Service
                 }
 
 
-                bool queryneWork = true;
+                bool queryNewWork = true;
 
-                while (queryneWork)
+                while (queryNewWork)
                 {
                     long elapsedTime = 0;
                     timer.Lap(); // reset timer to start in while loop
@@ -370,19 +370,19 @@ namespace Evmeria.ACS.Reporting.Service
                         try
                         {
                             //Process file here
-                            byte[] iv1 = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
-                            byte[] iv2 = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+                            byte[] cryptoKey = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+                            byte[] cryptoIV = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
 
-                            string s1 = Resource.p.ToString();
-                            string s2 = Resource.s.ToString();
+                            string keyPhrase = Resource.p.ToString();
+                            string ivPhrase = Resource.s.ToString();
 
-                            using (var rfc2898DeriveBytes = new Rfc2898DeriveBytes(s1, iv1, 9872))
+                            using (var rfc2898DeriveBytes = new Rfc2898DeriveBytes(keyPhrase, cryptoKey, 9872))
                             {
-                                iv1 = rfc2898DeriveBytes.GetBytes(16);
+                                cryptoKey = rfc2898DeriveBytes.GetBytes(16);
                             }
-                            using (var derivebytes = new Rfc2898DeriveBytes(s2, iv2, 325))
+                            using (var derivebytes = new Rfc2898DeriveBytes(ivPhrase, cryptoIV, 325))
                             {
-                                iv2 = derivebytes.GetBytes(16);
+                                cryptoIV = derivebytes.GetBytes(16);
                             }
 
 
@@ -391,9 +391,9 @@ namespace Evmeria.ACS.Reporting.Service
                             byte[] outputArray = new byte[file.Length];
 
 
-                            using (var sw = new CryptoStream(new MemoryStream(file), rmCrypto.CreateDecryptor(iv1, iv2), CryptoStreamMode.Read))
+                            using (var cryptoStream = new CryptoStream(new MemoryStream(file), rmCrypto.CreateDecryptor(cryptoKey, cryptoIV), CryptoStreamMode.Read))
                             {
-                                sw.Read(outputArray, 0, outputArray.Length);
+                                cryptoStream.Read(outputArray, 0, outputArray.Length);
                             }
                             //Decompress file
                             // stream is the input
@@ -471,7 +471,7 @@ namespace Evmeria.ACS.Reporting.Service
                                 elapsedTime += lapTime;
                                 //Convert filename to something the spider understands (name.apo)
 
-                                var filename = fileName.Substring(fileName.LastIndexOf('/') + 1).Substring(fileName.LastIndexOf('\\') + 1) + ".apo";
+                                var apoFileName = fileName.Substring(fileName.LastIndexOf('/') + 1).Substring(fileName.LastIndexOf('\\') + 1) + ".apo";
 
                                 Logger.LogInfo(this.ToString(), "Data loaded, reporting success to web service and removing file.", false);
 
@@ -479,7 +479,7 @@ namespace Evmeria.ACS.Reporting.Service
                                 {
                                     for (var i = 0; i < 1; i++)
                                     {
-                                        m_AcsAccess.ReportSuccess(practice, PracticePassword, filename);
+                                        m_AcsAccess.ReportSuccess(practice, PracticePassword, apoFileName);
                                     }
                                 }
                                 catch
@@ -534,14 +534,14 @@ namespace Evmeria.ACS.Reporting.Service
                     {
                         //Re-index on exit..
                         Logger.LogInfo(this.ToString(), "File request returned null or run window has expired.", false);
-                        queryneWork = false;
+                        queryNewWork = false;
                     }  // end processing file
 
-                    int apiTimeOut = apiTimeout - (int)elapsedTime;
-                    if (apiTimeOut > 0)
+                    int remainingApiWait = apiTimeout - (int)elapsedTime;
+                    if (remainingApiWait > 0)
                     {
-                        Logger.LogInfo(this.ToString(), string.Format("API wait started, about to pause for {0}ms before requesting next patient.", apiTimeOut.ToString()), false);
-                        System.Threading.Thread.Sleep(apiTimeOut);
+                        Logger.LogInfo(this.ToString(), string.Format("API wait started, about to pause for {0}ms before requesting next patient.", remainingApiWait.ToString()), false);
+                        System.Threading.Thread.Sleep(remainingApiWait);
                     }
                 } //while work loop
 
@@ -762,9 +762,9 @@ namespace Evmeria.ACS.Reporting.Service
         {
             dbObjects = new List<OpenHR>();
 
-            foreach (string decrypedxml in decryptedxmls)
+            foreach (string decryptedxml in decryptedxmls)
             {
-                dbObjects.Add(Deserialize<OpenHR>(decrypedxml));
+                dbObjects.Add(Deserialize<OpenHR>(decryptedxml));
             }
 
             foreach (OpenHR openHr in dbObjects)
@@ -956,9 +956,9 @@ namespace Evmeria.ACS.Reporting.Service
                 {
                     if (nextInsert)
                     {
-                        List<Dictionary<string, object>> prepareLog = new List<Dictionary<string, object>>();
-                        prepareLog.Add(patients);
-                        if (InsertItems("PATIENT", prepareLog)) { nextInsert = true; } else { nextInsert = false; }
+                        List<Dictionary<string, object>> patientList = new List<Dictionary<string, object>>();
+                        patientList.Add(patients);
+                        if (InsertItems("PATIENT", patientList)) { nextInsert = true; } else { nextInsert = false; }
                     }
                 }
                 
@@ -1029,19 +1029,19 @@ namespace Evmeria.ACS.Reporting.Service
 
             else if (DbEngine == "Postgres")
             {
-                string pgstring1;
+                string insertPrefix;
 
-                pgstring1 = @"BEGIN; INSERT INTO public.""" + tableName + "\"";
+                insertPrefix = @"BEGIN; INSERT INTO public.""" + tableName + "\"";
 
-                pgstring1 = pgstring1 + TextOdbcCommandBuilder.GeneratePostgresValuesCommandCollection(dictionaries.ToList(), tableName);
+                insertPrefix = insertPrefix + TextOdbcCommandBuilder.GeneratePostgresValuesCommandCollection(dictionaries.ToList(), tableName);
 
-                pgstring1 = pgstring1 + @" VALUES ";
+                insertPrefix = insertPrefix + @" VALUES ";
 
                 for (int index = 0; index < dictionaries.Count; index += ExecuteBlockSize)
                 {
                     string sqlStatement = TextOdbcCommandBuilder.GeneratePostgresInsertCommandCollection(dictionaries.Skip(index).Take(index + ExecuteBlockSize < dictionaries.Count ? ExecuteBlockSize : dictionaries.Count).ToList(), tableName);
                        
-                    if (OdbcCommandExecutor.PGExecuteBlock(sqlStatement, pgstring1)) { nextInsert = true; } else { nextInsert = false; }
+                    if (OdbcCommandExecutor.PGExecuteBlock(sqlStatement, insertPrefix)) { nextInsert = true; } else { nextInsert = false; }
                     if (!nextInsert) { break; }
                     }
                 }

@@ -65,14 +65,14 @@ namespace Evmeria.AltatecWeb.Data.Loader.ExternalTableLoader
         }
 
         /// <summary>
-        /// Runs pgstring1 (BEGIN; INSERT INTO table (columns) VALUES) with the value rows in sqlStatement, and commits.
+        /// Runs insertPrefix (BEGIN; INSERT INTO table (columns) VALUES) with the value rows in sqlStatement, and commits.
         /// </summary>
         /// <returns>false when the database refuses it</returns>
-        public static bool PGExecuteBlock(string sqlStatement, string pgstring1)
+        public static bool PGExecuteBlock(string sqlStatement, string insertPrefix)
         {
             try
             {
-                ExecuteNonQuery(pgstring1 + sqlStatement + "; COMMIT;", null);
+                ExecuteNonQuery(insertPrefix + sqlStatement + "; COMMIT;", null);
                 return true;
             }
             catch (OdbcException e)
