@@ -276,8 +276,7 @@ namespace Evmeria.ACS.Reporting.Service
                     .ToArray();
                 foreach (string fileEntry in fileEntries)
                 {
-                    string logFileName = fileEntry.ToString();
-                    string logFileDate = logFileName.Substring(0, 8);
+                    string logFileDate = fileEntry.Substring(0, 8);
                     string LogDaysToKeep = ConfigurationManager.AppSettings["LogDaysToKeep"].ToUpper();
 
                     try
@@ -373,8 +372,8 @@ namespace Evmeria.ACS.Reporting.Service
                             byte[] cryptoKey = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
                             byte[] cryptoIV = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
 
-                            string keyPhrase = Resource.p.ToString();
-                            string ivPhrase = Resource.s.ToString();
+                            string keyPhrase = Resource.p;
+                            string ivPhrase = Resource.s;
 
                             using (var rfc2898DeriveBytes = new Rfc2898DeriveBytes(keyPhrase, cryptoKey, 9872))
                             {
@@ -734,7 +733,6 @@ namespace Evmeria.ACS.Reporting.Service
                     }
                     else if (DbEngine == "Postgres")
                     {
-                        OdbcCommandExecutor.ExecuteQuery("select pg_database_size('acrweb');").Tables[0].Rows[0]["pg_database_size"].ToString();
                         long db_size_bytes = Convert.ToInt64(OdbcCommandExecutor.ExecuteQuery("select pg_database_size('acrweb');").Tables[0].Rows[0]["pg_database_size"]);
                         FBDBSize = (db_size_bytes / 1024 / 1024 / 1024) + "Gb";
                     }
@@ -1033,7 +1031,7 @@ namespace Evmeria.ACS.Reporting.Service
 
                 insertPrefix = @"BEGIN; INSERT INTO public.""" + tableName + "\"";
 
-                insertPrefix = insertPrefix + TextOdbcCommandBuilder.GeneratePostgresValuesCommandCollection(dictionaries.ToList(), tableName);
+                insertPrefix = insertPrefix + TextOdbcCommandBuilder.GeneratePostgresValuesCommandCollection(dictionaries, tableName);
 
                 insertPrefix = insertPrefix + @" VALUES ";
 
